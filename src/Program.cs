@@ -45,7 +45,7 @@ namespace SecBin_CC
             string md5Path = file_names[file_select] + ".md5";
 
             FileStream fs = new FileStream(binPath, FileMode.Open);
-            FileStream fd = new FileStream(md5Path, FileMode.OpenOrCreate);
+            FileStream fd = new FileStream(md5Path, FileMode.Create);
 
             int lens = (int)fs.Length;
             Byte[] bytes = new Byte[8 + lens];
