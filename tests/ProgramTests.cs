@@ -9,11 +9,9 @@ namespace SecBin_CC.Tests
 {
     public class ProgramTests
     {
-        static string[] Run(string[] args, Action<string> prepare)
+        static string[] Run(string dir, params string[] args)
         {
-            string dir = Directory.CreateTempSubdirectory().FullName;
             string previous = Directory.GetCurrentDirectory();
-            prepare(dir);
             Directory.SetCurrentDirectory(dir);
             try
             {
@@ -33,13 +31,10 @@ namespace SecBin_CC.Tests
         public void SignsImageAndWritesPublicKey(string option, string name, int version)
         {
             byte[] image = { 1, 2, 3, 250, 251 };
-            string dir = "";
-            Run(new[] { option }, d =>
-            {
-                dir = d;
-                File.WriteAllBytes(Path.Combine(d, name + ".bin"), image);
-                File.WriteAllBytes(Path.Combine(d, name + ".md5"), new byte[5000]);
-            });
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(dir, name + ".bin"), image);
+            File.WriteAllBytes(Path.Combine(dir, name + ".md5"), new byte[5000]);
+            Run(dir, option);
 
             byte[] output = File.ReadAllBytes(Path.Combine(dir, name + ".md5"));
             Assert.Equal(8 + image.Length + 16 + 128, output.Length);
@@ -59,7 +54,9 @@ namespace SecBin_CC.Tests
         [InlineData("--BUILD_UV_XYZ")]
         public void NoOrUnknownOptionWritesNothing(params string[] args)
         {
-            string[] files = Run(args, d => File.WriteAllBytes(Path.Combine(d, "bms_fw.bin"), new byte[] { 1 }));
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(dir, "bms_fw.bin"), new byte[] { 1 });
+            string[] files = Run(dir, args);
             Assert.Equal(new[] { "bms_fw.bin" }, files);
         }
     }
