@@ -39,7 +39,7 @@ namespace SecBin_CC
 
             RSACrypto rsa = new RSACrypto();
             byte[] signedBytes;
-            rsa.setFilestreamInfo(file_names[file_select]);
+            rsa.WritePublicKey(file_names[file_select]);
 
             string binPath = file_names[file_select] + ".bin";
             string md5Path = file_names[file_select] + ".md5";
@@ -103,9 +103,9 @@ namespace SecBin_CC
             signProvider.ImportParameters(rsaPrivateParams);
             return signProvider.SignHash(buffer, CryptoConfig.MapNameToOID("MD5"));
         }
-        public void setFilestreamInfo(string fstream)
+        public void WritePublicKey(string fileName)
         {
-            string fileToOpen = fstream + "_key.pub";
+            string fileToOpen = fileName + "_key.pub";
             StreamWriter sw = File.CreateText(fileToOpen);
 
             string keydata = rsaCSP.ToXmlString(false);
